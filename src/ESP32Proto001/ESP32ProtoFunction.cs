@@ -60,7 +60,7 @@ namespace ESP32Proto001
                     // Replace requires the twin to already have a temperature property; the patch
                     // only changes that one path.
                     updateTwinData.AppendReplace("/temperature", temperatureVal);
-                    _logger.LogInformation("Patch Document: "+JsonConvert.SerializeObject(updateTwinData));
+                    _logger.LogInformation("Patch Document: "+updateTwinData);
 
                        var cred = new ManagedIdentityCredential("https://digitaltwins.azure.net");
 

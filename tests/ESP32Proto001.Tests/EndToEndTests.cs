@@ -35,6 +35,7 @@ namespace ESP32Proto001.Tests
         {
             var (exitCode, output) = run.Value;
             Assert.Equal(0, exitCode);
+            Assert.Contains("Patch Document: [{\"op\":\"replace\",\"path\":\"/temperature\",\"value\":21.5}]", output);
             Assert.Contains("[Error] Error processing event: Input string was not in a correct format.", output);
             Assert.Contains("Twin esp32-01: {\"temperature\":21.5}", output);
             Assert.Contains("Twin esp32-02: {\"temperature\":19.25}", output);
