@@ -73,6 +73,7 @@ static X509Certificate2 TrustedCertificate()
 {
     var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ESP32Proto001");
     var pfx = Path.Combine(folder, "localhost.pfx");
+    var pem = Path.ChangeExtension(pfx, "pem");
     if (!File.Exists(pfx))
     {
         using var key = RSA.Create(2048);
@@ -80,10 +81,10 @@ static X509Certificate2 TrustedCertificate()
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.ChangeExtension(pfx, "pem"), made.ExportCertificatePem());
+        File.WriteAllText(pem, made.ExportCertificatePem());
         File.WriteAllBytes(pfx, made.Export(X509ContentType.Pfx));
     }
-    Process.Start("cert-sync", ["--quiet", "--user", Path.ChangeExtension(pfx, "pem")]).WaitForExit();
+    Process.Start("cert-sync", ["--quiet", "--user", pem]).WaitForExit();
     return X509CertificateLoader.LoadPkcs12FromFile(pfx, null);
 }
 
