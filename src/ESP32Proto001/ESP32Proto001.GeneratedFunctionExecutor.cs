@@ -29,17 +29,17 @@ namespace ESP32Proto001
         public async ValueTask ExecuteAsync(FunctionContext context)
         {
             var feature = context.Features.Get<IFunctionInputBindingFeature>();
-            var keyValuePairs = await feature.BindFunctionInputAsync(context);
-            var inputArguments = keyValuePairs.Values;
+            var inputBindingResult = await feature.BindFunctionInputAsync(context);
+            var inputArguments = inputBindingResult.Values;
 
         // Ordinal match on the entry point; any other entry point is silently ignored by this
         // executor.
         if (string.Equals(context.FunctionDefinition.EntryPoint, @"ESP32Proto001.ESP32ProtoFunction.Run", StringComparison.Ordinal))
         {
-            var baseType = types[@"ESP32Proto001.ESP32ProtoFunction"];
+            var instanceType = types[@"ESP32Proto001.ESP32ProtoFunction"];
             // Binding supplies the argument at index zero as the event array matching the method's
             // single parameter.
-            await (_functionActivator.CreateInstance(baseType, context) as ESP32ProtoFunction).Run((global::Azure.Messaging.EventHubs.EventData[])inputArguments[0]);
+            await (_functionActivator.CreateInstance(instanceType, context) as ESP32ProtoFunction).Run((global::Azure.Messaging.EventHubs.EventData[])inputArguments[0]);
         }
         }
     }
